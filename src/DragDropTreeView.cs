@@ -127,7 +127,7 @@ namespace Man.Windows.Forms
 				if(DragDropEffects.Move == dd) {
 					// The drop inserted a clone, so a Move must take the dragged original out of
 					// the tree once the drop has finished.
-					treeView.Nodes.Remove((TreeNode)e.Item);
+					((TreeNode)e.Item).Remove();
 				}
 				// Copy and Move are the effects DragOver can grant here. A refused or cancelled
 				// drag returns None and raises no event.
