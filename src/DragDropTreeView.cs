@@ -205,9 +205,10 @@ namespace Man.Windows.Forms
 				bool CanChange = false;
 				switch(mDragDropTarget)	{
 					case DragDropTreeViewDragDropTargets.Both:
-						// Over empty space the effect computed above is kept, which allows a
-						// top-level drop. No node is selected in that case.
-						if(bottomNode == null) {
+						// Over empty space the effect computed above is kept for a node of this
+						// tree, which allows a top-level drop. No node is selected in that case. A
+						// node of another tree falls through to the checks below, which refuse it.
+						if(bottomNode == null && dropNode.TreeView == treeView) {
 							return;
 						}
 						// A copy leaves the original in place, so only the node itself and other
@@ -235,7 +236,7 @@ namespace Man.Windows.Forms
 							e.Effect = DragDropEffects.None;
 						}
 						break;
-					// Unlike Both, a null node under the pointer falls through to the checks
+					// Unlike Both, a null node under the pointer always falls through to the checks
 					// below. They fail, so empty space is refused.
 					case DragDropTreeViewDragDropTargets.TreeNode:
 						if(DragDropTreeViewDragDropStyle.MoveCopy == mDragDropStyle && DragDropEffects.Copy == e.Effect){
@@ -258,9 +259,9 @@ namespace Man.Windows.Forms
 						}
 						break;
 					case DragDropTreeViewDragDropTargets.TreeView:
-						// Only empty space accepts the drop in this mode. Any node under the
-						// pointer makes the effect None.
-						if(bottomNode == null) {
+						// Only empty space accepts the drop in this mode, and only of a node of
+						// this tree. Any node under the pointer makes the effect None.
+						if(bottomNode == null && dropNode.TreeView == treeView) {
 							break;
 						}
 						e.Effect = DragDropEffects.None;
@@ -304,7 +305,7 @@ namespace Man.Windows.Forms
 					case DragDropTreeViewDragDropTargets.Both:
 						// マウスポインタの下にあるTreeNodeを取得出来ない場合
 						// (ドロップされたTreeNodeがTreeView直下のTreeNodeになる場合)
-						if(bottomNode == null) {
+						if(bottomNode == null && dropNode.TreeView == treeView) {
 							// The node is cloned because the dragged original is still in the
 							// tree. For a Move it is removed later in the ItemDrag handler, after
 							// DoDragDrop returns.
@@ -372,7 +373,7 @@ namespace Man.Windows.Forms
 					case DragDropTreeViewDragDropTargets.TreeView:
 						// マウスポインタの下にあるTreeNodeを取得出来ない場合(上端外の時)
 						// (ドロップされたTreeNodeがTreeView直下のTreeNodeになる場合)
-						if(bottomNode == null) {
+						if(bottomNode == null && dropNode.TreeView == treeView) {
 							TreeNode DropNode = (TreeNode)dropNode.Clone();
 							treeView.Nodes.Add(DropNode);
 							treeView.SelectedNode = DropNode;

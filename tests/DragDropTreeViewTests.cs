@@ -185,6 +185,8 @@ public class DragDropTreeViewTests : IDisposable
 	[InlineData("MoveCopy", "Both", @"A\A2", "A", 0)]      // the current parent, without Ctrl
 	[InlineData("MoveCopy", "Both", @"A\A2", @"A\A2", 8)]  // a copy onto the node itself
 	[InlineData("Move", "Both", "other tree", "B", 0)]
+	[InlineData("Move", "Both", "other tree", "", 0)]
+	[InlineData("Move", "TreeView", "other tree", "", 0)]
 	[InlineData("Move", "Both", "text", "B", 0)]
 	public void RefusedDropChangesNothing(string style, string targets, string dragged, string target, int keyState)
 	{
