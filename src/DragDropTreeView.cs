@@ -223,7 +223,7 @@ namespace Man.Windows.Forms
 							if(bottomNode != null && bottomNode != dropNode &&
 								!IsSubNode(dropNode, bottomNode) &&
 								IsSameTreeView(dropNode, bottomNode) &&
-								!IsTargetBrotherNode(bottomNode, dropNode)) {
+								!IsParentNode(bottomNode, dropNode)) {
 								CanChange = true;
 							}
 						}
@@ -247,7 +247,7 @@ namespace Man.Windows.Forms
 							if(bottomNode != null && bottomNode != dropNode &&
 								!IsSubNode(dropNode, bottomNode) &&
 								IsSameTreeView(dropNode, bottomNode) &&
-								!IsTargetBrotherNode(bottomNode, dropNode)) {
+								!IsParentNode(bottomNode, dropNode)) {
 								CanChange = true;
 							}
 						}
@@ -327,7 +327,7 @@ namespace Man.Windows.Forms
 							if(bottomNode != null && bottomNode != dropNode &&
 								!IsSubNode(dropNode, bottomNode) &&
 								IsSameTreeView(dropNode, bottomNode) &&
-								!IsTargetBrotherNode(bottomNode, dropNode)){
+								!IsParentNode(bottomNode, dropNode)){
 								CanChange = true;
 							}
 						}
@@ -354,7 +354,7 @@ namespace Man.Windows.Forms
 							if(bottomNode != null && bottomNode != dropNode &&
 								!IsSubNode(dropNode, bottomNode) &&
 								IsSameTreeView(dropNode, bottomNode) &&
-								!IsTargetBrotherNode(bottomNode, dropNode)){
+								!IsParentNode(bottomNode, dropNode)){
 								CanChange = true;
 							}
 						}
@@ -403,10 +403,10 @@ namespace Man.Windows.Forms
 			}
 			return false;
 		}
-		private bool IsTargetBrotherNode(TreeNode WardSideNode, TreeNode WardNode) {
-			// This is true when WardSideNode is the current parent of WardNode, that is, when a
+		private bool IsParentNode(TreeNode DropPosition, TreeNode DropNode) {
+			// This is true when DropPosition is the current parent of DropNode, that is, when a
 			// move would leave the node where it is.
-			if(WardNode.Parent == WardSideNode) {return true;}
+			if(DropNode.Parent == DropPosition) {return true;}
 			return false;
 		}
 		private bool IsSameTreeView(TreeNode Node1, TreeNode Node2) {
