@@ -309,12 +309,12 @@ namespace Man.Windows.Forms
 							// The node is cloned because the dragged original is still in the
 							// tree. For a Move it is removed later in the ItemDrag handler, after
 							// DoDragDrop returns.
-							TreeNode DropNode = (TreeNode)dropNode.Clone();
-							treeView.Nodes.Add(DropNode);
-							treeView.SelectedNode = DropNode;
+							TreeNode insertedNode = (TreeNode)dropNode.Clone();
+							treeView.Nodes.Add(insertedNode);
+							treeView.SelectedNode = insertedNode;
 							setFlag = true;
 							setTarget = treeView;
-							setNode = DropNode;
+							setNode = insertedNode;
 							return;
 						}
 						// These checks repeat those in DragOver, because the pointer position and
@@ -332,15 +332,15 @@ namespace Man.Windows.Forms
 							}
 						}
 						if(CanChange) {
-							TreeNode DropNode = (TreeNode)dropNode.Clone();
-							bottomNode.Nodes.Add(DropNode);
+							TreeNode insertedNode = (TreeNode)dropNode.Clone();
+							bottomNode.Nodes.Add(insertedNode);
 							// The target is expanded so the newly inserted child and its selection
 							// are visible.
 							bottomNode.Expand();
-							treeView.SelectedNode = DropNode;
+							treeView.SelectedNode = insertedNode;
 							setFlag = true;
 							setTarget = bottomNode;
-							setNode = DropNode;
+							setNode = insertedNode;
 						} else {
 							e.Effect = DragDropEffects.None;
 						}
@@ -359,13 +359,13 @@ namespace Man.Windows.Forms
 							}
 						}
 						if(CanChange) {
-							TreeNode DropNode = (TreeNode)dropNode.Clone();
-							bottomNode.Nodes.Add(DropNode);
+							TreeNode insertedNode = (TreeNode)dropNode.Clone();
+							bottomNode.Nodes.Add(insertedNode);
 							bottomNode.Expand();
-							treeView.SelectedNode = DropNode;
+							treeView.SelectedNode = insertedNode;
 							setFlag = true;
 							setTarget = bottomNode;
-							setNode = DropNode;
+							setNode = insertedNode;
 						} else {
 							e.Effect = DragDropEffects.None;
 						}
@@ -374,12 +374,12 @@ namespace Man.Windows.Forms
 						// マウスポインタの下にあるTreeNodeを取得出来ない場合(上端外の時)
 						// (ドロップされたTreeNodeがTreeView直下のTreeNodeになる場合)
 						if(bottomNode == null && dropNode.TreeView == treeView) {
-							TreeNode DropNode = (TreeNode)dropNode.Clone();
-							treeView.Nodes.Add(DropNode);
-							treeView.SelectedNode = DropNode;
+							TreeNode insertedNode = (TreeNode)dropNode.Clone();
+							treeView.Nodes.Add(insertedNode);
+							treeView.SelectedNode = insertedNode;
 							setFlag = true;
 							setTarget = treeView;
-							setNode = DropNode;
+							setNode = insertedNode;
 							break;
 						}
 						e.Effect = DragDropEffects.None;
