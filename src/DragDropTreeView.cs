@@ -437,7 +437,7 @@ namespace Man.Windows.Forms
 			TreeNodeCollection tNC = targetTreeNode.Nodes;
 			TreeNodeList.AddRange(tNC);
 			foreach(TreeNode tn in tNC) {
-				if(0 < targetTreeNode.Nodes.Count) {
+				if(0 < tn.Nodes.Count) {
 					TreeNodeList.AddRange(GetTreeNodes(tn));
 				}
 			}
