@@ -19,7 +19,7 @@ namespace Man.Windows.Forms
 		/// </summary>
 		System.ComponentModel.IContainer components;
 		/// <summary>
-		/// DragDroTreeView.AfterDragDrop イベントのデリゲートを格納します。
+		/// DragDropTreeView.AfterDragDrop イベントのデリゲートを格納します。
 		/// </summary>
 		private DragDropTreeViewAfterDragDropEventHandler mAfterDragDropHandler;
 		/// <summary>
